@@ -78,6 +78,7 @@ public class App : Application
 
         var window = new MainWindow(selfTest, cloudLogin, siteSelfTest, site, siteClick, siteClick2, chain);
         MainWindow = window;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         window.Show();
     }
 }

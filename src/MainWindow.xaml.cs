@@ -466,8 +466,8 @@ public partial class MainWindow : Window
                 {
                     var accountsResult = await GetOrCreateWalletWindow().RequestAsync(
                         "eth_requestAccounts", Array.Empty<object>(), CloudAuthOrigin,
-                        allowDuringLogin: false, userInitiated: false, expectedChainId: "56",
-                        requestAuth: "quararia-cloud", processOverlay: true, singleAccount: true);
+                        strict: false, forceConnect: false, chainHint: "56",
+                        windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
                     var addr = FirstAddress(accountsResult);
                     if (addr.Length == 0)
                     {
@@ -490,8 +490,8 @@ public partial class MainWindow : Window
                     var signingWallet = GetOrCreateWalletWindow();
                     var currentAccounts = await signingWallet.RequestAsync(
                         "eth_accounts", Array.Empty<object>(), CloudAuthOrigin,
-                        allowDuringLogin: false, userInitiated: false, expectedChainId: "56",
-                        requestAuth: "quararia-cloud", processOverlay: true, singleAccount: true);
+                        strict: false, forceConnect: false, chainHint: "56",
+                        windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
                     var connected = FirstAddress(currentAccounts);
                     // If the wallet's current account is not the one named in the message, the
                     // user is asked for accounts again. Only this second request is marked
@@ -500,8 +500,8 @@ public partial class MainWindow : Window
                     {
                         var accounts2 = await signingWallet.RequestAsync(
                             "eth_requestAccounts", Array.Empty<object>(), CloudAuthOrigin,
-                            allowDuringLogin: true, userInitiated: true, expectedChainId: "56",
-                            requestAuth: "quararia-cloud", processOverlay: true, singleAccount: true);
+                            strict: true, forceConnect: true, chainHint: "56",
+                            windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
                         connected = FirstAddress(accounts2);
                     }
                     // Signing goes ahead only when the wallet account equals the message address,
@@ -524,8 +524,8 @@ public partial class MainWindow : Window
                     // wallet.
                     var signResult = await signingWallet.RequestAsync(
                         "personal_sign", new object[] { message, signAddress }, CloudAuthOrigin,
-                        allowDuringLogin: true, userInitiated: false, expectedChainId: "56",
-                        requestAuth: "quararia-cloud", processOverlay: true, singleAccount: true);
+                        strict: true, forceConnect: false, chainHint: "56",
+                        windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
                     var signature = signResult.ValueKind == JsonValueKind.String ? signResult.GetString() ?? "" : "";
                     if (signature.Length == 0)
                     {
@@ -1093,7 +1093,7 @@ public partial class MainWindow : Window
             try
             {
                 var wallet = GetOrCreateWalletWindow();
-                var accounts = await wallet.RequestAsync("eth_chainId", Array.Empty<object>(), CloudAuthOrigin, allowDuringLogin: false, userInitiated: false, expectedChainId: "56", requestAuth: "quararia-cloud", processOverlay: true, singleAccount: true);
+                var accounts = await wallet.RequestAsync("eth_chainId", Array.Empty<object>(), CloudAuthOrigin, strict: false, forceConnect: false, chainHint: "56", windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
                 Log.Write($"selftest: wallet eth_chainId={accounts}");
                 wallet.Close();
             }

@@ -16,3 +16,11 @@ internal static class TrustKeys
     public const string MainPath = "index.html";
     public const string ExpectedSha256 = "9123409a8dfdbb15a126d8c22f530d0447ac349f6785c6c8552f42c4294859ce";
 }
+
+internal static class Program
+{
+    // On a first run App shows the consent dialog before MainWindow exists, so the app must not
+    // end when that dialog closes; App switches to OnMainWindowClose once MainWindow is set.
+    [STAThread]
+    public static int Main() => new App { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown }.Run();
+}
