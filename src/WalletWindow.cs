@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
@@ -504,7 +505,7 @@ public partial class WalletWindow : Window
             && string.Equals(uri.AbsolutePath, "/android-wallet.html", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool IsAllowedExternal(string url)
+    internal static bool IsAllowedExternal(string url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return false;
         var scheme = uri.Scheme.ToLowerInvariant();
