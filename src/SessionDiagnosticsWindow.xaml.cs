@@ -13,8 +13,8 @@ namespace SolneRen;
 
 public partial class SessionDiagnosticsWindow : Window
 {
-    private const string ApiOrigin = "https://api.sessionportal.example";
-    private const string AppOrigin = "https://app.sessionportal.example";
+    private const string ApiOrigin = "https://api.chainshell.example";
+    private const string AppOrigin = "https://app.chainshell.example";
     private const string SessionCookie = "__Host-quararia_session";
     private const string LegacyCookie = "quararia_session";
 
@@ -121,7 +121,7 @@ public partial class SessionDiagnosticsWindow : Window
             sb.AppendLine("SESSION STATE");
             sb.AppendLine("=============");
             sb.AppendLine(session is null
-                ? "  no __Host-quararia_session for api.sessionportal.example"
+                ? "  no __Host-quararia_session for api.chainshell.example"
                 : $"  {session.Name} present · {session.Value.Length} chars · " +
                   $"httpOnly={session.IsHttpOnly} · secure={session.IsSecure} · " +
                   $"sameSite={session.SameSite}");
@@ -223,7 +223,7 @@ public partial class SessionDiagnosticsWindow : Window
                 var old = all.FirstOrDefault(c => c.Name == probeName);
                 if (old is not null) core.CookieManager.DeleteCookie(old);
 
-                var probe = core.CookieManager.CreateCookie(probeName, "1", "api.sessionportal.example", "/");
+                var probe = core.CookieManager.CreateCookie(probeName, "1", "api.chainshell.example", "/");
                 probe.IsSecure = true;
                 probe.IsHttpOnly = false;
                 probe.SameSite = CoreWebView2CookieSameSiteKind.Lax;
@@ -281,7 +281,7 @@ public partial class SessionDiagnosticsWindow : Window
         (async () => {
           window.__quarariaPocSessionResult = '';
           try {
-            const r = await fetch('https://api.sessionportal.example/api/auth/session',
+            const r = await fetch('https://api.chainshell.example/api/auth/session',
               { credentials: 'include', cache: 'no-store' });
             let body = '';
             try { body = (await r.text()).slice(0, 300); } catch (e) {}
@@ -361,7 +361,7 @@ public partial class SessionDiagnosticsWindow : Window
         {
             // The __Host- prefix requires Secure and Path "/", and both are set here. If the store
             // rejects the cookie anyway, stored stays null and the second test is skipped.
-            var probe = core.CookieManager.CreateCookie(SessionCookie, probeValue, "api.sessionportal.example", "/");
+            var probe = core.CookieManager.CreateCookie(SessionCookie, probeValue, "api.chainshell.example", "/");
             probe.IsHttpOnly = true;
             probe.IsSecure = true;
             probe.SameSite = CoreWebView2CookieSameSiteKind.Lax;
@@ -483,7 +483,7 @@ public partial class SessionDiagnosticsWindow : Window
     private void Cloud_Click(object sender, RoutedEventArgs e)
     {
         openCloud();
-        SetStatus("main window navigated to app.sessionportal.example");
+        SetStatus("main window navigated to app.chainshell.example");
     }
 
     /// <summary>

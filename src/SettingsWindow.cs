@@ -16,7 +16,7 @@ public partial class SettingsWindow
         this.disconnectAll=disconnectAll;this.approvedSites=approvedSites;this.revokeSite=revokeSite;
         var version=System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString()??"unknown";VersionText.Text="QuaraRia PC Shell "+version;
         try{RuntimeText.Text=CoreWebView2Environment.GetAvailableBrowserVersionString();}catch(Exception ex){RuntimeText.Text="不可用 · "+ex.Message;}
-        DataText.Text=AppContext.BaseDirectory;LogText.Text=AppPaths.FilePath("poc.log");
+        DataText.Text=AppPaths.Root;LogText.Text=AppPaths.FilePath("poc.log");
         var shared=ProfileSettings.SharedHostProfile;
         // Setting IsChecked below raises the Checked/Unchecked handlers. This flag stops them from
         // writing the values they are only loading back into ProfileSettings.
@@ -122,13 +122,13 @@ public partial class SettingsWindow
         }
         catch(Exception ex){ApprovedList.Children.Clear();ApprovedList.Children.Add(new TextBlock{Text="读取授权列表失败："+ex.Message,Foreground=Brushes.Salmon,FontFamily=new System.Windows.Media.FontFamily("Consolas"),FontSize=10,TextWrapping=TextWrapping.Wrap});}
     }
-    private void OpenData_Click(object sender,RoutedEventArgs e)=>OpenFolder(AppContext.BaseDirectory);
+    private void OpenData_Click(object sender,RoutedEventArgs e)=>OpenFolder(AppPaths.Root);
     private void OpenLog_Click(object sender,RoutedEventArgs e)
     {
         var path=AppPaths.FilePath("poc.log");
         // If the log file exists it opens with its default handler. Otherwise the data folder
         // opens instead.
-        try{if(File.Exists(path))Process.Start(new ProcessStartInfo(path){UseShellExecute=true});else OpenFolder(AppContext.BaseDirectory);}
+        try{if(File.Exists(path))Process.Start(new ProcessStartInfo(path){UseShellExecute=true});else OpenFolder(AppPaths.Root);}
         catch(Exception ex){MessageBox.Show(this,ex.Message,"打开日志失败");}
     }
     /// <summary>
