@@ -494,8 +494,8 @@ public partial class MainWindow : Window
                         windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
                     var connected = FirstAddress(currentAccounts);
                     // If the wallet's current account is not the one named in the message, the
-                    // user is asked for accounts again. Only this second request is marked
-                    // user-initiated and allowed during login.
+                    // user is asked for accounts again. Only this second request is strict and
+                    // forces a connect.
                     if (!string.Equals(connected, signAddress, StringComparison.OrdinalIgnoreCase))
                     {
                         var accounts2 = await signingWallet.RequestAsync(
@@ -1487,7 +1487,8 @@ public partial class MainWindow : Window
                 {
                     var ready = await core.ExecuteScriptAsync(
                         "document.documentElement&&document.documentElement.getAttribute('data-quararia-paint')==='1'?'1':'0'");
-                    if (ready == "1") break;
+                    // The script's string result comes back JSON-quoted.
+                    if (ready == "\"1\"") break;
                     await Task.Delay(16);
                 }
             }

@@ -70,6 +70,8 @@ public sealed class XLayerRpcServer : IDisposable
     private void Serve(HttpListenerContext context)
     {
         using var response = context.Response;
+        // One request a connection, so no client reuses a connection of a server already stopped.
+        response.KeepAlive = false;
         if (context.Request.HttpMethod != "POST")
         {
             response.StatusCode = 405;

@@ -27,6 +27,7 @@ public class AbiAndPolicyTests
     [Fact]
     public async Task BuiltInHashRunsWithoutAListAndOthersDoNot()
     {
+        AppPaths.Ensure();
         File.Delete(AppPaths.FilePath("main-policy.json"));
         Assert.True(await MainHashPolicy.IsAllowedAsync(TrustKeys.ExpectedSha256));
         Assert.False(await MainHashPolicy.IsAllowedAsync(new string('a', 64)));

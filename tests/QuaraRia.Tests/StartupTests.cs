@@ -35,6 +35,7 @@ public class StartupTests
     [Fact]
     public void ConsentHoldsOnlyForTheCurrentVersion()
     {
+        AppPaths.Ensure();
         var file = AppPaths.FilePath("legal-consent.json");
         File.Delete(file);
         Assert.False(LegalConsentStore.IsAccepted());

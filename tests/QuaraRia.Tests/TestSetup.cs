@@ -18,8 +18,10 @@ internal static class TestSetup
     [ModuleInitializer]
     internal static void PointDataRootAtTemp()
     {
-        var home = Path.Combine(Path.GetTempPath(), "quararia-tests-" + Guid.NewGuid().ToString("N"), "AppData", "Local");
+        var temp = Path.Combine(Path.GetTempPath(), "quararia-tests-" + Guid.NewGuid().ToString("N"));
+        var home = Path.Combine(temp, "AppData", "Local");
         Directory.CreateDirectory(home);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(temp, true); } catch { } };
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
     }
 }
