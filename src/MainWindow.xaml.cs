@@ -494,8 +494,8 @@ public partial class MainWindow : Window
                         windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
                     var connected = FirstAddress(currentAccounts);
                     // If the wallet's current account is not the one named in the message, the
-                    // user is asked for accounts again. Only this second request is strict and
-                    // forces a connect.
+                    // user is asked for accounts again. Only this second request forces a
+                    // connect.
                     if (!string.Equals(connected, signAddress, StringComparison.OrdinalIgnoreCase))
                     {
                         var accounts2 = await signingWallet.RequestAsync(
