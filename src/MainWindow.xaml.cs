@@ -91,22 +91,7 @@ public partial class MainWindow : Window
             await MainWeb.EnsureCoreWebView2Async(env);
 
             core = MainWeb.CoreWebView2;
-            core.Settings.AreDevToolsEnabled = false;
-            core.Settings.AreDefaultContextMenusEnabled = false;
-            core.Settings.IsStatusBarEnabled = false;
-            // Host objects are off and web messages are on, so WebMessageReceived is the page's
-            // only channel into the shell.
-            core.Settings.AreHostObjectsAllowed = false;
-            core.Settings.IsWebMessageEnabled = true;
-            core.Settings.AreBrowserAcceleratorKeysEnabled = false;
-            core.Settings.IsPasswordAutosaveEnabled = false;
-            core.Settings.IsGeneralAutofillEnabled = false;
-            DownloadGuard.Attach(core, "main");
-            core.PermissionRequested += (_, args) =>
-            {
-                args.State = CoreWebView2PermissionState.Deny;
-                Log.Write($"main: denied permission {args.PermissionKind}");
-            };
+            ShellWebView.LockDown(core, "main");
             core.LaunchingExternalUriScheme += (_, args) =>
             {
                 // Every external scheme launch is cancelled inside WebView2. The shell opens one

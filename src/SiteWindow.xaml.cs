@@ -194,20 +194,7 @@ public partial class SiteWindow : Window
             var env = await CoreWebView2Environment.CreateAsync(userDataFolder: ProfileFolder());
             await SiteWeb.EnsureCoreWebView2Async(env);
             core = SiteWeb.CoreWebView2;
-            core.Settings.AreDevToolsEnabled = false;
-            core.Settings.AreDefaultContextMenusEnabled = false;
-            core.Settings.IsStatusBarEnabled = false;
-            core.Settings.AreHostObjectsAllowed = false;
-            core.Settings.IsWebMessageEnabled = true;
-            core.Settings.AreBrowserAcceleratorKeysEnabled = false;
-            core.Settings.IsPasswordAutosaveEnabled = false;
-            core.Settings.IsGeneralAutofillEnabled = false;
-            DownloadGuard.Attach(core, "site");
-            core.PermissionRequested += (_, args) =>
-            {
-                args.State = CoreWebView2PermissionState.Deny;
-                Log.Write($"site: denied permission {args.PermissionKind}");
-            };
+            ShellWebView.LockDown(core, "site");
             core.NavigationStarting += (_, args) =>
             {
                 if (IsSafeSiteUrl(args.Uri)) return;

@@ -106,15 +106,7 @@ public partial class WalletWindow : Window
             var env = await CoreWebView2Environment.CreateAsync(null, userData);
             await WalletWeb.EnsureCoreWebView2Async(env);
             var core = WalletWeb.CoreWebView2;
-            core.Settings.AreDevToolsEnabled = false;
-            core.Settings.AreDefaultContextMenusEnabled = false;
-            core.Settings.IsStatusBarEnabled = false;
-            core.Settings.AreHostObjectsAllowed = false;
-            core.Settings.IsWebMessageEnabled = true;
-            core.Settings.AreBrowserAcceleratorKeysEnabled = false;
-            core.Settings.IsPasswordAutosaveEnabled = false;
-            core.Settings.IsGeneralAutofillEnabled = false;
-            DownloadGuard.Attach(core, "wallet");
+            ShellWebView.LockDown(core, "wallet");
             // Only the exact wallet page is allowed. The query string is not part of the check, so
             // the ?reset=1 reload still passes.
             core.NavigationStarting += (_, args) =>
@@ -134,11 +126,6 @@ public partial class WalletWindow : Window
                     OpenExternal(args.Uri);
                 else
                     Log.Write("wallet: blocked popup " + args.Uri);
-            };
-            core.PermissionRequested += (_, args) =>
-            {
-                args.State = CoreWebView2PermissionState.Deny;
-                Log.Write("wallet: denied permission " + args.PermissionKind);
             };
             core.LaunchingExternalUriScheme += (_, args) =>
             {
