@@ -254,11 +254,11 @@ public partial class SiteWindow : Window
         }
         if (clicksStarted) return;
         clicksStarted = true;
-        if (!string.IsNullOrWhiteSpace(clickText) && await ClickTextAsync(clickText) && !string.IsNullOrWhiteSpace(clickText2))
-            await ClickTextAsync(clickText2);
+        if (!string.IsNullOrWhiteSpace(clickText)) await ClickTextAsync(clickText);
+        if (!string.IsNullOrWhiteSpace(clickText2)) await ClickTextAsync(clickText2);
     }
 
-    private async Task<bool> ClickTextAsync(string text)
+    private async Task ClickTextAsync(string text)
     {
         // Clicks the first visible button or link whose text holds the given text, ignoring case,
         // polling every 500 ms for about 15 s.
@@ -273,18 +273,17 @@ public partial class SiteWindow : Window
                 if (await core.ExecuteScriptAsync(script) == "\"clicked\"")
                 {
                     Log.Write($"site: clicked \"{text}\"");
-                    return true;
+                    return;
                 }
             }
             catch (Exception ex)
             {
                 Log.Write($"site: click \"{text}\" failed: {ex.Message}");
-                return false;
+                return;
             }
             await Task.Delay(500);
         }
         Log.Write($"site: click target \"{text}\" not found");
-        return false;
     }
 
     private async void Core_WebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
