@@ -734,7 +734,7 @@ public partial class MainWindow : Window
         return address.Length <= 14 ? address : address[..6] + "…" + address[^4..];
     }
 
-    private static string SafeLogUrl(string url)
+    internal static string SafeLogUrl(string url)
     {
         try
         {

@@ -164,7 +164,7 @@ public partial class SiteWindow : Window
 
     public async Task RunSelfTestAsync()
     {
-        Log.Write("site selftest: waiting for " + SafeUrl(startUrl));
+        Log.Write("site selftest: waiting for " + MainWindow.SafeLogUrl(startUrl));
         await loaded.Task.WaitAsync(TimeSpan.FromSeconds(45));
         Log.Write("site selftest: page loaded " + windowId);
         var web = core ?? throw new InvalidOperationException("site WebView2 is not ready");
@@ -190,7 +190,7 @@ public partial class SiteWindow : Window
         Loaded -= SiteWindow_Loaded;
         try
         {
-            SetStatus("正在打开 " + SafeUrl(startUrl) + " · " + chain);
+            SetStatus("正在打开 " + MainWindow.SafeLogUrl(startUrl) + " · " + chain);
             var env = await CoreWebView2Environment.CreateAsync(userDataFolder: ProfileFolder());
             await SiteWeb.EnsureCoreWebView2Async(env);
             core = SiteWeb.CoreWebView2;
@@ -199,14 +199,14 @@ public partial class SiteWindow : Window
             {
                 if (IsSafeSiteUrl(args.Uri)) return;
                 args.Cancel = true;
-                Log.Write("site: blocked navigation " + SafeUrl(args.Uri));
+                Log.Write("site: blocked navigation " + MainWindow.SafeLogUrl(args.Uri));
             };
             core.NewWindowRequested += (_, args) =>
             {
                 // No WebView2 popup is created; a safe popup URL opens in this window.
                 args.Handled = true;
                 if (IsSafeSiteUrl(args.Uri)) core.Navigate(args.Uri);
-                else Log.Write("site: blocked popup " + SafeUrl(args.Uri));
+                else Log.Write("site: blocked popup " + MainWindow.SafeLogUrl(args.Uri));
             };
             core.LaunchingExternalUriScheme += (_, args) =>
             {
@@ -214,7 +214,7 @@ public partial class SiteWindow : Window
                 if (!args.IsUserInitiated || !Uri.TryCreate(args.Uri, UriKind.Absolute, out var external)
                     || !IsAllowedExternalUri(external))
                 {
-                    Log.Write("site: blocked external scheme " + SafeUrl(args.Uri));
+                    Log.Write("site: blocked external scheme " + MainWindow.SafeLogUrl(args.Uri));
                     return;
                 }
                 try { Process.Start(new ProcessStartInfo(args.Uri) { UseShellExecute = true }); }
@@ -334,9 +334,7 @@ public partial class SiteWindow : Window
                 if (hasSession && StoredSession(origin) is { } session) return session.Accounts;
                 if (!AskUser(origin, method)) throw new SiteRequestRejectedException();
                 var result = await CallWalletAsync(origin, method, [], approved: true);
-                var accounts = result.ValueKind == JsonValueKind.Array
-                    ? result.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").Where(x => x.Length > 0).ToArray()
-                    : [];
+                var accounts = Accounts(result);
                 if (accounts.Length > 0)
                 {
                     lock (SessionGate)
@@ -497,6 +495,14 @@ public partial class SiteWindow : Window
         lock (SessionGate) return Sessions().TryGetValue(origin, out var session) ? session : null;
     }
 
+    /// <summary>
+    /// The non-empty strings of a JSON array; anything else gives none.
+    /// </summary>
+    private static string[] Accounts(JsonElement array) =>
+        array.ValueKind == JsonValueKind.Array
+            ? array.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").Where(x => x.Length > 0).ToArray()
+            : [];
+
     private static Dictionary<string, SiteSession> Sessions()
     {
         if (sessions is not null) return sessions;
@@ -508,9 +514,7 @@ public partial class SiteWindow : Window
                 using var doc = JsonDocument.Parse(File.ReadAllText(SessionsPath));
                 foreach (var entry in doc.RootElement.EnumerateObject())
                 {
-                    var accounts = entry.Value.TryGetProperty("accounts", out var a) && a.ValueKind == JsonValueKind.Array
-                        ? a.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").Where(x => x.Length > 0).ToArray()
-                        : [];
+                    var accounts = entry.Value.TryGetProperty("accounts", out var a) ? Accounts(a) : [];
                     var storedChain = entry.Value.TryGetProperty("chain", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString() ?? "web" : "web";
                     if (accounts.Length > 0) sessions[entry.Name] = new SiteSession(accounts, storedChain);
                 }
@@ -539,9 +543,6 @@ public partial class SiteWindow : Window
             Log.Write($"site: sessions save failed: {ex.Message}");
         }
     }
-
-    private static string SafeUrl(string url) =>
-        Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.GetLeftPart(UriPartial.Path) : "(invalid)";
 
     private void SetStatus(string text)
     {
