@@ -146,11 +146,8 @@ internal static class AppPaths
             // below are removed.
             var full = System.IO.Path.GetFullPath(Root).TrimEnd('\\');
             // safety: only delete our dir
-            if (!full.EndsWith(System.IO.Path.Combine("AppData", "Local", "QuaraRia"), System.StringComparison.OrdinalIgnoreCase))
-            {
-                return;
-            }
-            if (System.IO.Directory.Exists(full))
+            if (full.EndsWith(System.IO.Path.Combine("AppData", "Local", "QuaraRia"), System.StringComparison.OrdinalIgnoreCase)
+                && System.IO.Directory.Exists(full))
             {
                 DeleteDirectoryWithRetry(full);
             }

@@ -223,7 +223,7 @@ public partial class MainWindow : Window
                 {
                     if (core?.Environment is { } invalidEnv)
                     {
-                        using var empty = new MemoryStream();
+                        var empty = new MemoryStream();
                         e.Response = invalidEnv.CreateWebResourceResponse(
                             empty, 400, "Bad Request", "Content-Type: text/plain");
                     }

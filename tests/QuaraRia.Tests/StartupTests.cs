@@ -1,3 +1,4 @@
+using System.Runtime.Loader;
 using System.Security.Cryptography;
 using SolneRen;
 
@@ -83,5 +84,26 @@ public class StartupTests
         Assert.False(File.Exists(Legacy("site-sessions.json.tmp")));
         Assert.False(Directory.Exists(Legacy("chain-cache")));
         AppPaths.Ensure();
+
+        // Local app data at a nonstandard path: that root stays, the legacy items still go.
+        // A fresh load of the app's assembly resolves its own AppPaths.Root.
+        var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME")!;
+        var other = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(home))!, "data");
+        Directory.CreateDirectory(other);
+        File.WriteAllText(Legacy("poc.log"), "log");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", other);
+        try
+        {
+            var paths = new AssemblyLoadContext(null, isCollectible: true)
+                .LoadFromAssemblyPath(typeof(AppPaths).Assembly.Location).GetType("SolneRen.AppPaths")!;
+            paths.GetMethod("Ensure")!.Invoke(null, null);
+            paths.GetMethod("CleanupAllData")!.Invoke(null, null);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        }
+        Assert.True(Directory.Exists(Path.Combine(other, "QuaraRia")));
+        Assert.False(File.Exists(Legacy("poc.log")));
     }
 }
