@@ -5,7 +5,7 @@ using System.Windows;
 namespace SolneRen;
 
 /// <summary>
-/// T-27: WebView2 DownloadStarting 审计 — 文件名、来源、扩展名风险。
+/// WebView2 DownloadStarting 审计 — 文件名、来源、扩展名风险。
 /// WebView2 默认保存到 Downloads 目录（标准 Edge 行为）。
 /// </summary>
 public static class DownloadGuard
@@ -31,7 +31,7 @@ public static class DownloadGuard
             {
                 // Prefers WebView2's proposed save name, then the URL's last path segment, then a
                 // placeholder.
-                name = System.IO.Path.GetFileName(op.ResultFilePath ?? "");
+                name = Path.GetFileName(op.ResultFilePath ?? "");
             }
             catch
             {
@@ -40,7 +40,7 @@ public static class DownloadGuard
             {
                 try
                 {
-                    name = System.IO.Path.GetFileName(new Uri(uri).AbsolutePath);
+                    name = Path.GetFileName(new Uri(uri).AbsolutePath);
                 }
                 catch
                 {
@@ -53,10 +53,8 @@ public static class DownloadGuard
             var ext = Path.GetExtension(name);
             // Risk is judged only by extension, so a file without one is never flagged.
             bool risky = RiskyExtensions.Contains(ext);
-            bool https;
-            Uri? parsed;
-            https = Uri.TryCreate(uri, UriKind.Absolute, out parsed)
-                && string.Equals(parsed!.Scheme, "https", StringComparison.OrdinalIgnoreCase);
+            var https = Uri.TryCreate(uri, UriKind.Absolute, out var parsed)
+                && string.Equals(parsed.Scheme, "https", StringComparison.OrdinalIgnoreCase);
 
             // The source URL is cut to 240 characters to keep the dialog readable.
             var message =

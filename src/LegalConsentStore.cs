@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace SolneRen;
 
 /// <summary>
-/// T-46: 首启法律条款同意 — 未同意不得进入应用。
+/// 首启法律条款同意 — 未同意不得进入应用。
 /// 条款版本号变更后需重新同意。
 /// </summary>
 internal static class LegalConsentStore

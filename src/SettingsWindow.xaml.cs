@@ -77,7 +77,7 @@ public partial class SettingsWindow
             // Null means the wallet page is not open, so a hint is shown instead of an empty list.
             if(json==null)
             {
-                ApprovedList.Children.Add(new TextBlock{Text="钱包页尚未打开。打开钱包页后点“刷新”。",Foreground=(System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#7e8f85")),FontFamily=new System.Windows.Media.FontFamily("Consolas"),FontSize=10,TextWrapping=TextWrapping.Wrap});
+                ApprovedList.Children.Add(new TextBlock{Text="钱包页尚未打开。打开钱包页后点“刷新”。",Foreground=new SolidColorBrush((Color)ColorConverter.ConvertFromString("#7e8f85")),FontFamily=new FontFamily("Consolas"),FontSize=10,TextWrapping=TextWrapping.Wrap});
                 return;
             }
             using var doc=JsonDocument.Parse(json);
@@ -97,8 +97,8 @@ public partial class SettingsWindow
                     var dt=DateTimeOffset.FromUnixTimeMilliseconds(ms).ToLocalTime();
                     exp=dt.ToString("yyyy-MM-dd");
                 }
-                var row=new System.Windows.Controls.DockPanel{Margin=new Thickness(0,3,0,3)};
-                var revoke=new System.Windows.Controls.Button{Content="撤销",Padding=new Thickness(8,2,8,2),FontSize=10,Margin=new Thickness(8,0,0,0)};
+                var row=new DockPanel{Margin=new Thickness(0,3,0,3)};
+                var revoke=new Button{Content="撤销",Padding=new Thickness(8,2,8,2),FontSize=10,Margin=new Thickness(8,0,0,0)};
                 // Disabling the button blocks repeat clicks. A successful revoke rebuilds the
                 // list, so this row is replaced. After a failure the button stays disabled until
                 // the next refresh.
@@ -112,15 +112,15 @@ public partial class SettingsWindow
                         ActionStatus.Text="撤销失败："+ex.Message;
                     }
                 };
-                System.Windows.Controls.DockPanel.SetDock(revoke,System.Windows.Controls.Dock.Right);
+                DockPanel.SetDock(revoke,Dock.Right);
                 row.Children.Add(revoke);
-                row.Children.Add(new TextBlock{Text=origin+"  ·  到期 "+exp,Foreground=System.Windows.Media.Brushes.LightGray,FontFamily=new System.Windows.Media.FontFamily("Consolas"),FontSize=10,TextTrimming=TextTrimming.CharacterEllipsis,VerticalAlignment=VerticalAlignment.Center});
+                row.Children.Add(new TextBlock{Text=origin+"  ·  到期 "+exp,Foreground=Brushes.LightGray,FontFamily=new FontFamily("Consolas"),FontSize=10,TextTrimming=TextTrimming.CharacterEllipsis,VerticalAlignment=VerticalAlignment.Center});
                 ApprovedList.Children.Add(row);
                 count++;
             }
-            if(count==0)ApprovedList.Children.Add(new TextBlock{Text="暂无已授权站点。",Foreground=Brushes.Gray,FontFamily=new System.Windows.Media.FontFamily("Consolas"),FontSize=10});
+            if(count==0)ApprovedList.Children.Add(new TextBlock{Text="暂无已授权站点。",Foreground=Brushes.Gray,FontFamily=new FontFamily("Consolas"),FontSize=10});
         }
-        catch(Exception ex){ApprovedList.Children.Clear();ApprovedList.Children.Add(new TextBlock{Text="读取授权列表失败："+ex.Message,Foreground=Brushes.Salmon,FontFamily=new System.Windows.Media.FontFamily("Consolas"),FontSize=10,TextWrapping=TextWrapping.Wrap});}
+        catch(Exception ex){ApprovedList.Children.Clear();ApprovedList.Children.Add(new TextBlock{Text="读取授权列表失败："+ex.Message,Foreground=Brushes.Salmon,FontFamily=new FontFamily("Consolas"),FontSize=10,TextWrapping=TextWrapping.Wrap});}
     }
     private void OpenData_Click(object sender,RoutedEventArgs e)=>OpenFolder(AppPaths.Root);
     private void OpenLog_Click(object sender,RoutedEventArgs e)

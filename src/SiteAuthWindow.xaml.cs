@@ -33,6 +33,6 @@ public partial class SiteAuthWindow:Window
     /// <summary>
     /// Setting DialogResult closes the modal and becomes the return value of ShowDialog.
     /// </summary>
-    private void Allow_Click(object sender,System.Windows.RoutedEventArgs e){DialogResult=true;}
-    private void Deny_Click(object sender,System.Windows.RoutedEventArgs e){DialogResult=false;}
+    private void Allow_Click(object sender,RoutedEventArgs e){DialogResult=true;}
+    private void Deny_Click(object sender,RoutedEventArgs e){DialogResult=false;}
 }

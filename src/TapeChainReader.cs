@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
