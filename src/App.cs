@@ -103,10 +103,10 @@ internal static class AppPaths
 
     private static string ResolveRoot()
     {
-        var memory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-        if (!string.IsNullOrEmpty(memory))
+        var localAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+        if (!string.IsNullOrEmpty(localAppData))
         {
-            return System.IO.Path.Combine(memory, "QuaraRia");
+            return System.IO.Path.Combine(localAppData, "QuaraRia");
         }
         // Without a local app data folder the exe directory becomes the root, and
         // MigrateLegacyData then has nothing to move.

@@ -178,7 +178,7 @@ public partial class MainWindow : Window
             Log.Write($"main: WebView2 init failed: {ex.Message}");
             // A missing runtime is recognised by its exception type, or by a message that mentions
             // both WebView2 and runtime.
-            if (ex is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ||
+            if (ex is WebView2RuntimeNotFoundException ||
                 (ex.Message.Contains("WebView2", StringComparison.OrdinalIgnoreCase) &&
                  ex.Message.Contains("runtime", StringComparison.OrdinalIgnoreCase)))
             {
@@ -259,15 +259,12 @@ public partial class MainWindow : Window
             {
                 if (isDocument)
                 {
-                    var path = uri.AbsolutePath;
                     // For a document request, a null path read falls back to the main document, so
                     // any unknown page path inside the app loads the main container instead of a
                     // 404.
-                    var pathResult = await chain.ReadFileAsync(path, false, true);
-                    var result = pathResult ??
-                                 await chain.ReadMainAsync();
+                    var result = await chain.ReadFileAsync(uri.AbsolutePath, false, true) ?? await chain.ReadMainAsync();
                     lastRead = result;
-                    SetStatus($"已校验 · X Layer");
+                    SetStatus("已校验 · X Layer");
                     Log.Write($"main: served on-chain {result.Path} {result.Sha256[..12]}… · {result.Bytes.Length} B");
                     e.Response = web.Environment.CreateWebResourceResponse(
                         new MemoryStream(result.Bytes),
@@ -483,11 +480,11 @@ public partial class MainWindow : Window
                     // connect.
                     if (!string.Equals(connected, signAddress, StringComparison.OrdinalIgnoreCase))
                     {
-                        var accounts2 = await signingWallet.RequestAsync(
+                        var requestedAccounts = await signingWallet.RequestAsync(
                             "eth_requestAccounts", Array.Empty<object>(), CloudAuthOrigin,
                             strict: true, forceConnect: true, chainHint: "56",
                             windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
-                        connected = FirstAddress(accounts2);
+                        connected = FirstAddress(requestedAccounts);
                     }
                     // Signing goes ahead only when the wallet account equals the message address,
                     // ignoring case. On a mismatch with a known account, the page is switched to
@@ -926,8 +923,7 @@ public partial class MainWindow : Window
         {
             if (result.ValueKind == JsonValueKind.Array && result.GetArrayLength() > 0)
             {
-                var first = result[0];
-                return first.GetString() ?? "";
+                return result[0].GetString() ?? "";
             }
             if (result.ValueKind == JsonValueKind.String) return result.GetString() ?? "";
         }
@@ -1044,13 +1040,13 @@ public partial class MainWindow : Window
             {
                 var manifest = await chain.ReadManifestAsync();
                 Log.Write($"selftest: manifest paths={string.Join(",", manifest.Paths)} fallback={(manifest.Fallback.Length==0?"(none)":manifest.Fallback)}");
-                foreach (var subPath in manifest.Paths.Where(p => !string.Equals(p, "index.html", StringComparison.OrdinalIgnoreCase)))
+                foreach (var subPath in manifest.Paths.Where(p => !string.Equals(p, TrustKeys.MainPath, StringComparison.OrdinalIgnoreCase)))
                 {
                     var sub = await chain.ReadFileAsync(subPath);
                     Log.Write($"selftest: subresource {subPath}={(sub == null ? "404" : sub.Sha256[..12]+"… · "+sub.Bytes.Length+" B")}");
                 }
                 var missing = await chain.ReadFileAsync("__quararia_poc_missing__");
-                Log.Write($"selftest: missing subresource=" + (missing == null ? "404" : "UNEXPECTED 200"));
+                Log.Write("selftest: missing subresource=" + (missing == null ? "404" : "UNEXPECTED 200"));
             }
             catch (Exception ex) { Log.Write($"selftest: manifest read failed: {ex.Message}"); }
             var bridgeSeen = await core!.ExecuteScriptAsync("typeof window.quarariaCloudAuth");
@@ -1078,8 +1074,8 @@ public partial class MainWindow : Window
             try
             {
                 var wallet = GetOrCreateWalletWindow();
-                var accounts = await wallet.RequestAsync("eth_chainId", Array.Empty<object>(), CloudAuthOrigin, strict: false, forceConnect: false, chainHint: "56", windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
-                Log.Write($"selftest: wallet eth_chainId={accounts}");
+                var chainId = await wallet.RequestAsync("eth_chainId", Array.Empty<object>(), CloudAuthOrigin, strict: false, forceConnect: false, chainHint: "56", windowId: "quararia-cloud", siteApproved: true, nativeConfirmed: true);
+                Log.Write($"selftest: wallet eth_chainId={chainId}");
                 wallet.Close();
             }
             catch (Exception ex) { Log.Write($"selftest: wallet bridge failed: {ex.Message}"); }

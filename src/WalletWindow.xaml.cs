@@ -73,7 +73,7 @@ public partial class WalletWindow : Window
         Closing += (_, e) =>
         {
             if (pending.Count == 0) return; // idle close: never block
-            var r = System.Windows.MessageBox.Show(this,
+            var r = MessageBox.Show(this,
                 "钱包请求还在进行中。关闭会中断当前登录/签名，确定关闭？",
                 "QuaraRia Wallet", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
             if (r != MessageBoxResult.Yes) e.Cancel = true;
@@ -136,7 +136,7 @@ public partial class WalletWindow : Window
                     Log.Write("wallet: blocked external scheme " + args.Uri);
             };
             // Local wallet assets only.
-            var assetsDir = Path.Combine(System.AppContext.BaseDirectory, "Assets", "wallet");
+            var assetsDir = Path.Combine(AppContext.BaseDirectory, "Assets", "wallet");
             // The folder mapping, the document-created shim and the message handler must all be in
             // place before Navigate, or the first page load would miss them.
             core.SetVirtualHostNameToFolderMapping(
@@ -375,8 +375,8 @@ public partial class WalletWindow : Window
     {
         // Waiting callers fault with WalletRequestException. Their own finally blocks then find
         // the entries already gone.
-        foreach (var kvp in pending.Values)
-            kvp.TrySetException(new WalletRequestException("wallet disconnected"));
+        foreach (var waiter in pending.Values)
+            waiter.TrySetException(new WalletRequestException("wallet disconnected"));
         pending.Clear();
     }
 
@@ -535,8 +535,8 @@ public partial class WalletWindow : Window
                 current = null;
         }
         // Fail waiting requests now rather than letting them wait out the 5-minute timeout.
-        foreach (var kvp in pending.Values)
-            kvp.TrySetException(new InvalidOperationException("wallet window closed"));
+        foreach (var waiter in pending.Values)
+            waiter.TrySetException(new InvalidOperationException("wallet window closed"));
         pending.Clear();
         base.OnClosed(e);
     }
